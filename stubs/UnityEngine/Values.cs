@@ -69,20 +69,17 @@ namespace UnityEngine
         }
     }
 
+    // Bounds, bind poses and bone weights are only handed on: the stand-in does no skinning or culling.
     public struct Bounds
     {
-        public Vector3 center, extents;
     }
 
     public struct Matrix4x4
     {
-        public float m00, m11, m22, m33;
     }
 
     public struct BoneWeight
     {
-        public int boneIndex0;
-        public float weight0;
     }
 
     public static class Mathf
