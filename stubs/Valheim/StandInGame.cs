@@ -91,7 +91,6 @@ public static class StandInGame
         _content.SetActive(false);
         _objectDB = _content.AddComponent<ObjectDB>();
         _hammer = Prefab("_HammerPieceTable").AddComponent<PieceTable>();
-        Prefabs.Clear();
 
         foreach (string name in PlainItems)
         {
