@@ -19,6 +19,9 @@ namespace NewFactionGearMod
         internal const int StatDefaultsVersion = 1;
         private const string IdolSection = "Faction idols";
         private static readonly string[] Factions = { "Dragemesters", "Fenrir", "Freyr", "Hounds", "Balrogs", "Dark" };
+        // The idol each prefab takes and the requirement it replaces; BindRecipe joins it to the recipe read from
+        // the file, so the saved recipe holds no idol and an idol set or changed later still counts.
+        private static readonly Dictionary<string, (string Replaced, RequirementConfig Idol)> Idols = new();
 
         internal static string DisplayName(string prefabName, string defaultName)
         {
@@ -40,6 +43,21 @@ namespace NewFactionGearMod
             config.MinStationLevel = file.Bind(prefabName, "Station level", config.MinStationLevel,
                 "Lowest crafting station level.").Value;
             config.Requirements = BindRequirements(prefabName, config.Requirements);
+            if (!Idols.TryGetValue(prefabName, out (string Replaced, RequirementConfig Idol) idol))
+            {
+                return;
+            }
+            List<RequirementConfig> requirements = config.Requirements.ToList();
+            int index = requirements.FindIndex(requirement => requirement.Item == idol.Replaced);
+            if (index >= 0)
+            {
+                requirements[index] = idol.Idol;
+            }
+            else
+            {
+                requirements.Add(idol.Idol);
+            }
+            config.Requirements = requirements.ToArray();
         }
 
         internal static void BindPieceRecipe(PieceConfig config, string prefabName)
@@ -62,6 +80,7 @@ namespace NewFactionGearMod
 
         internal static void ReplaceFactionIdol(ItemConfig config, string prefabName, bool deerHide, bool cloned)
         {
+            Idols.Remove(prefabName);
             Dictionary<string, string> idols = Factions.ToDictionary(faction => faction, faction =>
                 Plugin.ModConfig.Bind(IdolSection, faction, string.Empty,
                     "Item:Amount that every " + faction + " gear recipe needs; empty for none.").Value);
@@ -79,18 +98,7 @@ namespace NewFactionGearMod
                     "' is not Item:Amount; " + prefabName + " keeps its recipe.");
                 return;
             }
-            string replaced = deerHide ? "DeerHide" : idol[0].Item;
-            List<RequirementConfig> requirements = config.Requirements.ToList();
-            int index = requirements.FindIndex(requirement => requirement.Item == replaced);
-            if (index >= 0)
-            {
-                requirements[index] = idol[0];
-            }
-            else
-            {
-                requirements.Add(idol[0]);
-            }
-            config.Requirements = requirements.ToArray();
+            Idols[prefabName] = (deerHide ? "DeerHide" : idol[0].Item, idol[0]);
         }
 
         private static float BindStat(string prefabName, string key, float value)

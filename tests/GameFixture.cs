@@ -13,7 +13,7 @@ using Xunit.Abstractions;
 namespace NewFactionGearMod.Tests
 {
     // The game started once, as a player's starts: the plug-ins loaded, the main menu, then a world. The
-    // config file a player left holds an idol for Hounds and a few edited entries.
+    // config file a player left holds an idol for Hounds, set after an earlier start, and a few edited entries.
     public sealed class GameFixture
     {
         public static readonly StringWriter Log = new();
@@ -25,7 +25,8 @@ namespace NewFactionGearMod.Tests
                 "[Faction idols]", "Hounds = TrophyWolf:1",
                 "[General]", "Stat defaults version = " + GearSettings.StatDefaultsVersion,
                 "[CapeLoxFreyr]", "Name = Sun Cape", "Station level = 4", "Requirements = Honey:2:1", "Armor = 50",
-                "[BalrogsHelmet]", "Requirements = Honey:lots"));
+                "[BalrogsHelmet]", "Requirements = Honey:lots",
+                "[HelmetHounds]", "Requirements = FlametalNew:16:0,AskHide:3:0,CharredBone:2:0,Eitr:4:0"));
             Console.SetOut(Log);
             Chainloader.Start(folder, typeof(Jotunn.Main).Assembly, typeof(Plugin).Assembly);
             StandInGame.StartMainMenu();

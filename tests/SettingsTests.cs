@@ -115,6 +115,7 @@ namespace NewFactionGearMod.Tests
                 config.AddRequirement(pair[0], int.Parse(pair[1]));
             }
             GearSettings.ReplaceFactionIdol(config, prefab, deerHide, cloned);
+            GearSettings.BindRecipe(config, prefab);
             return Text(config.Requirements);
         }
     }
