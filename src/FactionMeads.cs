@@ -51,9 +51,9 @@ namespace NewFactionGearMod
             meadVomit.m_ttl = 10f;
             meadVomit.m_category = string.Empty;
             meadVomit.m_cooldown = 0f;
-            SE_Stats passivePrefab = ScriptableObject.CreateInstance<SE_Stats>();
-            CopyStats(passivePrefab, meadVomit);
-            UnityEngine.Object.Destroy(passivePrefab);
+            SE_Stats blankStats = ScriptableObject.CreateInstance<SE_Stats>();
+            CopyStats(blankStats, meadVomit);
+            UnityEngine.Object.Destroy(blankStats);
             ItemManager.Instance.AddStatusEffect(new CustomStatusEffect(meadVomit, fixReference: false));
 
             int result = RegisterMead(
@@ -106,45 +106,45 @@ namespace NewFactionGearMod
             GameObject basePrefab = UnityEngine.Object.Instantiate(tastyBasePrefab, Plugin.PrefabRoot.transform, false);
             basePrefab.name = baseName;
             ItemDrop mead = meadPrefab.GetComponent<ItemDrop>();
-            ItemDrop mealBase = basePrefab.GetComponent<ItemDrop>();
+            ItemDrop meadBase = basePrefab.GetComponent<ItemDrop>();
             mead.m_itemData.m_dropPrefab = meadPrefab;
-            mealBase.m_itemData.m_dropPrefab = basePrefab;
+            meadBase.m_itemData.m_dropPrefab = basePrefab;
             MeadAppearance.Apply(meadPrefab, basePrefab, baseConfig, fireResistance);
 
-            var faction = ScriptableObject.CreateInstance<SE_FactionMeadStats>();
+            var buff = ScriptableObject.CreateInstance<SE_FactionMeadStats>();
             foreach (FieldInfo field in typeof(StatusEffect).GetFields(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly))
             {
-                field.SetValue(faction, field.GetValue(tastyEffect));
+                field.SetValue(buff, field.GetValue(tastyEffect));
             }
-            faction.name = "NewFactionGear_" + displayName;
-            faction.m_name = displayName;
-            faction.m_icon = mead.m_itemData.GetIcon();
-            faction.m_tooltip = "Drinking also causes vomiting and removes eaten food for 10 seconds.";
-            faction.m_ttl = 300f;
-            faction.m_category = tastyEffect.m_category;
-            faction.m_cooldown = tastyEffect.m_cooldown;
-            faction.m_vomitingEffectHash = vomitingEffect.NameHash();
-            CopyStats(tastyEffect, faction);
-            faction.m_healthRegenMultiplier = 1.05f;
-            faction.m_staminaRegenMultiplier += extraStaminaRegen;
-            faction.m_mods = tastyEffect.m_mods != null
+            buff.name = "NewFactionGear_" + displayName;
+            buff.m_name = displayName;
+            buff.m_icon = mead.m_itemData.GetIcon();
+            buff.m_tooltip = "Drinking also causes vomiting and removes eaten food for 10 seconds.";
+            buff.m_ttl = 300f;
+            buff.m_category = tastyEffect.m_category;
+            buff.m_cooldown = tastyEffect.m_cooldown;
+            buff.m_vomitingEffectHash = vomitingEffect.NameHash();
+            CopyStats(tastyEffect, buff);
+            buff.m_healthRegenMultiplier = 1.05f;
+            buff.m_staminaRegenMultiplier += extraStaminaRegen;
+            buff.m_mods = tastyEffect.m_mods != null
                 ? new List<HitData.DamageModPair>(tastyEffect.m_mods)
                 : new List<HitData.DamageModPair>();
             if (fireResistance)
             {
-                faction.m_mods.RemoveAll(modifier => modifier.m_type == HitData.DamageType.Fire);
-                faction.m_mods.Add(new HitData.DamageModPair
+                buff.m_mods.RemoveAll(modifier => modifier.m_type == HitData.DamageType.Fire);
+                buff.m_mods.Add(new HitData.DamageModPair
                 {
                     m_type = HitData.DamageType.Fire,
                     m_modifier = HitData.DamageModifier.Resistant
                 });
             }
-            mead.m_itemData.m_shared.m_consumeStatusEffect = faction;
-            mealBase.m_itemData.m_shared.m_consumeStatusEffect = faction;
+            mead.m_itemData.m_shared.m_consumeStatusEffect = buff;
+            meadBase.m_itemData.m_shared.m_consumeStatusEffect = buff;
             GearSettings.ApplyStats(mead, itemName);
-            GearSettings.ApplyStats(mealBase, baseName);
+            GearSettings.ApplyStats(meadBase, baseName);
 
-            ItemManager.Instance.AddStatusEffect(new CustomStatusEffect(faction, fixReference: false));
+            ItemManager.Instance.AddStatusEffect(new CustomStatusEffect(buff, fixReference: false));
             ItemManager.Instance.AddItem(new CustomItem(meadPrefab, fixReference: false, new ItemConfig
             {
                 Name = displayName,
