@@ -91,8 +91,8 @@ namespace NewFactionGearMod
             if (_spiritIcon != null)
             {
                 StatusEffect spiritBurn =
-                    database.m_StatusEffects.FirstOrDefault(val2 =>
-                        val2 != null && val2.name == "Spirit");
+                    database.m_StatusEffects.FirstOrDefault(effect =>
+                        effect != null && effect.name == "Spirit");
                 if (spiritBurn != null)
                 {
                     spiritBurn.m_icon = _spiritIcon;
@@ -963,9 +963,9 @@ namespace NewFactionGearMod
             config.CraftingStation = station;
             config.RepairStation = station;
             config.MinStationLevel = stationLevel;
-            foreach (var recipe in requirements)
+            foreach (var requirement in requirements)
             {
-                config.AddRequirement(recipe.Item, recipe.Amount, recipe.PerLevel);
+                config.AddRequirement(requirement.Item, requirement.Amount, requirement.PerLevel);
             }
         }
 
@@ -1158,15 +1158,14 @@ namespace NewFactionGearMod
                     cape.name = prefabName;
                     Color tint = texture == null ? fallbackColors[faction] : Color.white;
                     SetCapeAppearance(cape, selectedTexture, tint);
-                    string resolvedName = cape.name;
                     ItemConfig config = CreateClonedItemConfig(
-                        sourceDrop, resolvedName, icon);
+                        sourceDrop, prefabName, icon);
                     GearSettings.ReplaceFactionIdol(
-                        config, resolvedName, false, true);
+                        config, prefabName, false, true);
                     ApplyFactionArmorDefaults(cape.GetComponent<ItemDrop>());
                     GearSettings.ApplyStats(
-                        cape.GetComponent<ItemDrop>(), resolvedName);
-                    GearSettings.BindRecipe(config, resolvedName);
+                        cape.GetComponent<ItemDrop>(), prefabName);
+                    GearSettings.BindRecipe(config, prefabName);
                     ItemManager.Instance.AddItem(new CustomItem(cape, true, config));
                     count++;
                 }
@@ -1536,9 +1535,9 @@ namespace NewFactionGearMod
             {
                 Material[] materials = renderers[index].sharedMaterials;
                 bool changed = false;
-                for (int material = 0; material < materials.Length; material++)
+                for (int materialIndex = 0; materialIndex < materials.Length; materialIndex++)
                 {
-                    Material source = materials[material];
+                    Material source = materials[materialIndex];
                     if (source == null ||
                         !source.name.StartsWith("Banner_", StringComparison.OrdinalIgnoreCase) ||
                         ! (source.HasProperty(mainTex) || source.HasProperty(baseMap)))
@@ -1562,7 +1561,7 @@ namespace NewFactionGearMod
                     {
                         clone.SetTexture("_BumpMap", null);
                     }
-                    materials[material] = clone;
+                    materials[materialIndex] = clone;
                     OwnedMaterials.Add(clone);
                     changed = true;
                     replaced++;
