@@ -1375,15 +1375,12 @@ namespace NewFactionGearMod
 
         private static ObjectDB GetMenuObjectDatabase()
         {
-            object instance = typeof(PrefabManager).GetProperty(
-                "Instance", BindingFlags.Static | BindingFlags.Public)?.GetValue(null, null);
+            object instance = PrefabManager.Instance;
             PropertyInfo property = typeof(PrefabManager).GetProperty(
                 "MenuObjectDB", BindingFlags.Instance | BindingFlags.NonPublic);
             if (instance != null)
             {
-                object value = property?.GetValue(instance, null);
-
-                return value is ObjectDB database ? database : null;
+                return property?.GetValue(instance, null) as ObjectDB;
             }
 
             return null;
